@@ -37,7 +37,8 @@ namespace SpareMesh.Desktop
         /// </summary>
         internal const int DownloadBytes = 87077704;
         private const string ReleaseHash = "247e9693d316da9857e44990e5e11709f596f18112251b8026ec6eed80bdf38a";
-        private const string ReleaseUrl = "https://nodejs.org/dist/v" + Version + "/win-x64/node.exe";
+        private static string ReleaseUrl { get { return (Environment.GetEnvironmentVariable("NODEJS_ORG_MIRROR") ??
+            "https://nodejs.org/dist") + "/v" + Version + "/win-x64/node.exe"; } }
         private const string DirectoryName = "node-v" + Version + "-win-x64";
         private const string BinaryName = "node.exe";
         /// <summary>
