@@ -17,6 +17,7 @@ namespace SpareMesh.Desktop.Tests
             Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/dist"));
         internal static readonly string Release = Path.Combine(StubDist, "v22.23.5", "win-x64", "node.exe");
         internal readonly string Mirror = Environment.GetEnvironmentVariable("NODEJS_ORG_MIRROR");
+        private readonly string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
         internal readonly string AppData = "/:/tmp/daltato-tests/" + Guid.NewGuid().ToString("N");
         internal readonly string RuntimeFolder;
 
@@ -30,7 +31,7 @@ namespace SpareMesh.Desktop.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("NODEJS_ORG_MIRROR", Mirror);
-            Environment.SetEnvironmentVariable("LOCALAPPDATA", null);
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", localAppData);
             Directory.Delete(AppData, true);
         }
     }
