@@ -245,12 +245,12 @@ namespace SpareMesh.Desktop
             {
                 token.ThrowIfCancellationRequested();
                 string name = Path.GetFileName(staged);
-                Guid ignored;
+                Guid guid;
                 // Accepts only "setup-" plus 32 lower-case hex digits plus ".partial" (6 + 32 + 8
                 // = 46 characters). The round trip through ToString("N") rejects upper-case or
                 // braced forms that TryParseExact alone would allow.
-                if (name.Length != 46 || !Guid.TryParseExact(name.Substring(6, 32), "N", out ignored) ||
-                    !string.Equals(name, "setup-" + ignored.ToString("N") + ".partial",
+                if (name.Length != 46 || !Guid.TryParseExact(name.Substring(6, 32), "N", out guid) ||
+                    !string.Equals(name, "setup-" + guid.ToString("N") + ".partial",
                         StringComparison.Ordinal)) continue;
                 try
                 {
