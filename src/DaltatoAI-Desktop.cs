@@ -287,12 +287,12 @@ namespace SpareMesh.Desktop
             // never stage or rename at the same time.
             using (FileStream installLock = await OpenInstallLockAsync(directory, token).ConfigureAwait(false))
             {
-                string staged = await Task.Run(() => DiscoverAndRecoverRuntime(directory, token), token).ConfigureAwait(false);
+                string discovered = await Task.Run(() => DiscoverAndRecoverRuntime(directory, token), token).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
-                if (staged != null)
+                if (discovered != null)
                 {
                     if (progress != null) progress.Report(100);
-                    return staged;
+                    return discovered;
                 }
                 // A fresh GUID name with CreateNew never reuses another file, and it matches the
                 // pattern that recovery later scans for.
